@@ -441,6 +441,8 @@ namespace MapPosView
             vSeikaRootPath = getIniXmlData("//SeikaPath");
             vMinist = getIniXmlData("//Minist");
             vStartMode = getIniXmlData("//StartMode");
+            string vGvMapUrl = getIniXmlData("//GvMapUrl");
+            if (vGvMapUrl != "") GvMapUrl = vGvMapUrl;
             gStartupStatus = getIniXmlData("//StartupStatus");
 
             // アドレス範囲チェックフラグ取得 2020.09.17
@@ -597,12 +599,14 @@ namespace MapPosView
                 // IniChkNode accepts only integer text, so the Parse below cannot fail on format.
                 if (IniChkNode(xnd))
                 {
+                    this.StartPosition = FormStartPosition.Manual;
                     this.Top = Int32.Parse(xnd.InnerText);
                 }
 
                 xnd = xDoc.SelectSingleNode("//Location/Left");
                 if (IniChkNode(xnd))
                 {
+                    this.StartPosition = FormStartPosition.Manual;
                     this.Left = Int32.Parse(xnd.InnerText);
 
                 }

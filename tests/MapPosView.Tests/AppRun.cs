@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using MapPosView;
+using NUnit.Framework;
 
 namespace MapPosView.Tests
 {
@@ -17,6 +17,7 @@ namespace MapPosView.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "mpv-" + Guid.NewGuid().ToString("N"));
         readonly StringBuilder output = new StringBuilder();
         Process process;
+        DateTime started;
 
         public AppRun()
         {
@@ -36,6 +37,27 @@ namespace MapPosView.Tests
 
         public string Output { get { lock (output) return output.ToString(); } }
 
+        /// <summary>MapViewPosLog.txt beside the exe, "" while it is missing.</summary>
+        public string Log => File.Exists(Path.Combine(Dir, "MapViewPosLog.txt")) ? File.ReadAllText(Path.Combine(Dir, "MapViewPosLog.txt")) : "";
+
+        /// <summary>True once the form has closed: FormClosing writes the window position back into the ini.</summary>
+        public bool Closed => File.GetLastWriteTimeUtc(IniPath) > started;
+
+        /// <summary>Copies a deliverable kept under Deliverables/ and returns its folder.</summary>
+        public string Deliverable(string name)
+        {
+            string target = Path.Combine(Dir, name);
+            foreach (string file in Directory.GetFiles(Path.Combine(TestContext.CurrentContext.TestDirectory, "Deliverables", name), "*", SearchOption.AllDirectories))
+            {
+                string copy = target + file.Substring(Path.Combine(TestContext.CurrentContext.TestDirectory, "Deliverables", name).Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            return target;
+        }
+
+        public int Count(string text) => Output.Split(new[] { text }, StringSplitOptions.None).Length - 1;
+
         /// <summary>Sets the ini element at the path (e.g. "SeikaPath", "Location/Top"), making it if missing.</summary>
         public AppRun Ini(string path, string value)
         {
@@ -51,7 +73,7 @@ namespace MapPosView.Tests
 
         public AppRun Start()
         {
-            bool mono = Type.GetType("Mono.Runtime") != null;
+            bool mono = System.Type.GetType("Mono.Runtime") != null;
             string exe = Path.Combine(Dir, "MapPosView.exe");
             var info = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\"" : "")
             {
@@ -64,6 +86,7 @@ namespace MapPosView.Tests
             process = new Process { StartInfo = info };
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            started = DateTime.UtcNow;
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
@@ -80,6 +103,47 @@ namespace MapPosView.Tests
                 Thread.Sleep(200);
             }
             return true;
+        }
+
+        public static string Xdo(string args)
+        {
+            var info = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var xdo = Process.Start(info))
+            {
+                string text = xdo.StandardOutput.ReadToEnd();
+                xdo.WaitForExit();
+                return text.Trim();
+            }
+        }
+
+        /// <summary>The id of the visible window (form, dialog or control) with this text, or null after the wait.</summary>
+        public string Window(string text, int seconds = 30)
+        {
+            string found = null;
+            WaitFor(() =>
+            {
+                foreach (string id in Xdo("search --onlyvisible --name .").Split('\n'))
+                    if (id != "" && Xdo("getwindowname " + id) == text) found = id;
+                return found != null;
+            }, seconds);
+            return found;
+        }
+
+        /// <summary>Clicks the button, or the window, with this text.</summary>
+        public void Click(string text)
+        {
+            string id = Window(text);
+            Assert.That(id, Is.Not.Null, "no window " + text + "\n" + Output);
+            Xdo("mousemove --window " + id + " 5 5 click 1");
+        }
+
+        /// <summary>Types the text and Return into the window with this title.</summary>
+        public void Type(string title, string text)
+        {
+            string id = Window(title);
+            Assert.That(id, Is.Not.Null, "no window " + title + "\n" + Output);
+            Xdo("mousemove --window " + id + " 5 5 type --delay 10 \"" + text + "\"");
+            Xdo("key Return");
         }
 
         public void Dispose()

@@ -1,0 +1,120 @@
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using NUnit.Framework;
+
+namespace MapPosView.Tests
+{
+    /// <summary>
+    /// The rules the map jobs rest on, run on a frmMain made as Program makes it, without showing it.
+    /// </summary>
+    public class RuleTests
+    {
+        frmMain form;
+        string dir;
+
+        [SetUp]
+        public void MakeForm()
+        {
+            form = new frmMain();
+            dir = Path.Combine(Path.GetTempPath(), "mpv-rules-" + System.Guid.NewGuid().ToString("N"));
+        }
+
+        [TearDown]
+        public void DropForm()
+        {
+            form.Dispose();
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+
+        object Call(string name, params object[] args)
+        {
+            return typeof(frmMain).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+
+        string ErrorText => ((Label)typeof(frmMain).GetField("lblInitErrorMsg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text;
+
+        /// <summary>Builds the points of a copy of a kept deliverable, its index changed by the edit.</summary>
+        string Points(string deliverable, string minist, System.Func<string, string> edit = null)
+        {
+            string source = Path.Combine(TestContext.CurrentContext.TestDirectory, "Deliverables", deliverable);
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string copy = dir + file.Substring(source.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                string text = File.ReadAllText(file);
+                File.WriteAllText(copy, edit != null && file.Contains("INDEX_") ? edit(text) : text);
+            }
+            form.vSeikaRootPath = dir;
+            form.vMinist = minist;
+            return (string)Call("CreateSendMapString");
+        }
+
+        [Test]
+        public void DmsDigitsSplitIntoDegreesMinutesSeconds()
+        {
+            Assert.That(ClsGlobal.SplitHMS("354530"), Is.EqualTo(new[] { "35", "45", "30" }));
+            Assert.That(ClsGlobal.SplitHMS("1394530"), Is.EqualTo(new[] { "139", "45", "30" }));
+            Assert.That(ClsGlobal.SplitHMS("0354530"), Is.EqualTo(new[] { "35", "45", "30" }));
+            // Eight digits and more are read from their right seven.
+            Assert.That(ClsGlobal.SplitHMS("21394530"), Is.EqualTo(new[] { "139", "45", "30" }));
+            Assert.That(ClsGlobal.RadToDeg(139, 45, 30), Is.EqualTo(139.758333f).Within(0.00001f));
+        }
+
+        [Test]
+        public void OnlySixOrSevenDigitIntegersAreLatitudesOrLongitudes()
+        {
+            foreach (string value in new[] { "354530", "1394530", "-1394530" })
+                Assert.That(Call("chkValueIdoKeido60", value), Is.True, value);
+            foreach (string value in new[] { "35453", "13945300", "13945a0", "" })
+                Assert.That(Call("chkValueIdoKeido60", value), Is.False, value);
+        }
+
+        [Test]
+        public void IndexPointsHoldBoundsFacilitiesAndBoringsWithAPosition()
+        {
+            Assert.That(Points("D", "I"), Is.EqualTo("<LaLoInfo>\r\n<FlagEizen>false</FlagEizen>\r\n"
+                + "<IndexLaLo>139.75,139.775,35.69167,35.675</IndexLaLo>\r\n"
+                + "<FacilityInfo>\r\n<FacilityRecord>\r\n<FacilityName>第一施設</FacilityName>\r\n<FacilityLaLo>35.68333,139.7583</FacilityLaLo>\r\n</FacilityRecord>\r\n"
+                + "<FacilityRecord>\r\n<FacilityName>第二施設</FacilityName>\r\n<FacilityYX>9,-35000.5,-8000.25</FacilityYX>\r\n</FacilityRecord>\r\n</FacilityInfo>\r\n"
+                + "<BoringLaLo>\r\n<BoRecord>1,139.76,35.685</BoRecord>\r\n</BoringLaLo>\r\n</LaLoInfo>\r\n"));
+        }
+
+        [Test]
+        public void BoundsWithoutAUsableValueGiveNoPoints()
+        {
+            const string designerText = "位置情報が読み取れないか不正な値の為地図情報を表示できません";
+            Assert.That(Points("D", "I", x => x.Replace("<北側境界座標緯度>0354130</北側境界座標緯度>", "")), Is.Empty);
+            Assert.That(ErrorText, Is.EqualTo(designerText));
+            Assert.That(Points("D", "I", x => x.Replace("0354130", "354")), Is.Empty);
+            Assert.That(ErrorText, Is.EqualTo(designerText));
+            Assert.That(Points("D", "I", x => x.Replace("0354130", "9999999")), Is.Empty);
+            Assert.That(ErrorText, Is.EqualTo("「9999999」(対象地域なし)の為、地図情報を表示できません"));
+            Assert.That(Points("D", "I", x => x.Replace("1394630", "99999999")), Is.Empty);
+            Assert.That(ErrorText, Is.EqualTo("「99999999」(対象地域なし)の為、地図情報を表示できません"));
+        }
+
+        [Test]
+        public void EizenPointsNeedAFacilityOrBuildingWithAPosition()
+        {
+            Assert.That(Points("E", "E"), Is.EqualTo("<LaLoInfo>\r\n<FlagEizen>true</FlagEizen>\r\n"
+                + "<FacilityRecord>\r\n<FacilityName>庁舎</FacilityName>\r\n<FacilityLaLo>35.6895,139.6917</FacilityLaLo>\r\n</FacilityRecord>\r\n"
+                + "<BuildingRecord>\r\n<BuildingName>本館</BuildingName>\r\n<BuildingLaLo>35.6896,139.6918</BuildingLaLo>\r\n</BuildingRecord>\r\n</LaLoInfo>"));
+            Assert.That(Points("E", "E", x => x.Replace("35.6895", "")), Is.Empty);
+        }
+
+        [Test]
+        public void DtdNameDecidesTheDeliverableType()
+        {
+            Directory.CreateDirectory(dir);
+            foreach (var rule in new[] { ("IDXC_E05.DTD", "I", "E"), ("IDXD_E05.DTD", "I", "E"), ("IDXC_E05.DTD", "E", "E"), ("INDE_D05.DTD", "E", "I"), ("INDE_D05.DTD", "I", "I") })
+            {
+                foreach (string old in Directory.GetFiles(dir)) File.Delete(old);
+                File.WriteAllText(Path.Combine(dir, rule.Item1), "");
+                form.vMinist = rule.Item2;
+                Assert.That(Call("MinistDiffCheck", dir), Is.EqualTo(1));
+                Assert.That(form.vMinist, Is.EqualTo(rule.Item3), rule.Item1 + " from " + rule.Item2);
+            }
+        }
+    }
+}
