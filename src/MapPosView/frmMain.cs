@@ -514,7 +514,7 @@ namespace MapPosView
             //位置情報地図から自分自身に自動的に起動する時より
             //PFページの保存先と成果品の場所が別れたので上記の判定基準
             //で再設定したのでフォルダの生成が必要になった。
-            vLaLoMapImage = Path.Combine(vSeikaRootPath, @"MapImage\LaLoMapImage.jpg");
+            vLaLoMapImage = Path.Combine(vSeikaRootPath, "MapImage", "LaLoMapImage.jpg");
             // Mode 0 deletes the previous outputs at startup. Mode 1 keeps them until a save.
             if (gStartUpMode == 0)
             {

@@ -24,13 +24,8 @@ namespace MapPosView.Tests
             string build = Path.GetDirectoryName(typeof(frmMain).Assembly.Location);
             Directory.CreateDirectory(Path.Combine(Dir, "localset"));
             foreach (string file in Directory.GetFiles(build))
-            {
-                string name = Path.GetFileName(file);
-                if (name.EndsWith(".dll") || name == "MapPosView.exe" || name.EndsWith(".html"))
-                    File.Copy(file, Path.Combine(Dir, name));
-            }
+                File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
             File.Copy(Path.Combine(build, "localset", "csgvmap.html"), Path.Combine(Dir, "localset", "csgvmap.html"));
-            File.Copy(Path.Combine(build, "MapPosViewIni.xml"), IniPath);
         }
 
         public string IniPath => Path.Combine(Dir, "MapPosViewIni.xml");
@@ -43,18 +38,23 @@ namespace MapPosView.Tests
         /// <summary>True once the form has closed: FormClosing writes the window position back into the ini.</summary>
         public bool Closed => File.GetLastWriteTimeUtc(IniPath) > started;
 
-        /// <summary>Copies a deliverable kept under Deliverables/ and returns its folder.</summary>
-        public string Deliverable(string name)
+        /// <summary>Copies a deliverable kept under Deliverables/ to the target folder, its index changed by the edit.</summary>
+        public static string CopyDeliverable(string name, string target, Func<string, string> edit = null)
         {
-            string target = Path.Combine(Dir, name);
-            foreach (string file in Directory.GetFiles(Path.Combine(TestContext.CurrentContext.TestDirectory, "Deliverables", name), "*", SearchOption.AllDirectories))
+            string source = Path.Combine(TestContext.CurrentContext.TestDirectory, "Deliverables", name);
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
-                string copy = target + file.Substring(Path.Combine(TestContext.CurrentContext.TestDirectory, "Deliverables", name).Length);
+                string copy = target + file.Substring(source.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
+                string text = File.ReadAllText(file);
+                File.WriteAllText(copy, edit != null && file.Contains("INDEX_") ? edit(text) : text);
             }
             return target;
         }
+
+        public string Deliverable(string name, Func<string, string> edit = null) => CopyDeliverable(name, Path.Combine(Dir, name), edit);
+
+        public bool Exited(int seconds) => process.WaitForExit(seconds * 1000);
 
         public int Count(string text) => Output.Split(new[] { text }, StringSplitOptions.None).Length - 1;
 

@@ -132,10 +132,7 @@ namespace MapPosView.Tests
         {
             using (var app = new AppRun())
             {
-                Inspection(app, "D");
-                string index = Path.Combine(app.Dir, "D", "Data", "INDEX_D.XML");
-                File.WriteAllText(index, File.ReadAllText(index).Replace("0354130", "99999999"));
-                app.Start();
+                app.Ini("StartupStatus", "ETCINDEX").Ini("SeikaPath", app.Deliverable("D", x => x.Replace("0354130", "99999999"))).Start();
                 Assert.That(app.Window("「99999999」(対象地域なし)の為、地図情報を表示できません"), Is.Not.Null, app.Output);
                 var watch = Stopwatch.StartNew();
                 Assert.That(app.WaitFor(() => app.Closed, 30), app.Output);
@@ -256,6 +253,62 @@ namespace MapPosView.Tests
                 Assert.That(app.Window(Title, 10), Is.Not.Null, app.Output);
                 // Eight settings and the window position are read.
                 Assert.That(messages, Is.EqualTo(9));
+            }
+        }
+
+        [Test]
+        public void CloseSavesTheMapImageLegendAndPointsAndEnds()
+        {
+            using (var app = new AppRun())
+            {
+                Inspection(app, "D").Start();
+                Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 2), app.Output);
+                app.Click("閉じる");
+                string images = Path.Combine(app.Dir, "D", "MapImage");
+                Assert.That(app.WaitFor(() => File.Exists(Path.Combine(images, "MapViewPosLog.txt")) && File.ReadAllText(Path.Combine(images, "MapViewPosLog.txt")).Contains("</LaLoInfo>")), app.Output);
+                Assert.That(app.Closed);
+                using (var map = Image.FromFile(Path.Combine(images, "LaLoMapImage.jpg")))
+                    Assert.That(map.Width, Is.GreaterThan(400));
+                Assert.That(File.Exists(Path.Combine(images, "example1.jpg")));
+                Assert.That(app.Exited(90), app.Output);
+            }
+        }
+
+        [Test]
+        public void SingleStartKeepsOutputsUntilSaveAndCancelWritesNone()
+        {
+            foreach (string button in new[] { "保存", "キャンセル" })
+                using (var app = new AppRun())
+                {
+                    app.Ini("SeikaPath", app.Deliverable("E")).Ini("Minist", "E");
+                    string log = Path.Combine(app.Dir, "E", "MapImage", "MapViewPosLog.txt");
+                    Directory.CreateDirectory(Path.GetDirectoryName(log));
+                    File.WriteAllText(log, "old");
+                    app.Start();
+                    Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 2), app.Output);
+                    Assert.That(app.Window("保存") != null && app.Window("キャンセル") != null, app.Output);
+                    Assert.That(File.ReadAllText(log), Is.EqualTo("old"));
+                    app.Click(button);
+                    Assert.That(app.WaitFor(() => app.Closed, 20), app.Output);
+                    System.Threading.Thread.Sleep(2000);
+                    bool saved = button == "保存";
+                    Assert.That(File.ReadAllText(log).Contains("<FlagEizen>true</FlagEizen>"), Is.EqualTo(saved), button);
+                    Assert.That(File.Exists(Path.Combine(app.Dir, "E", "MapImage", "example2.jpg")), Is.EqualTo(saved), button);
+                    Assert.That(File.Exists(Path.Combine(app.Dir, "E", "MapImage", "LaLoMapImage.jpg")), Is.EqualTo(saved), button);
+                }
+        }
+
+        [Test]
+        public void AddressRangeCheckSendsTheCodeRangesAndSavesItsLegend()
+        {
+            using (var app = new AppRun())
+            {
+                Inspection(app, "D").Ini("AddressRangeCheck", "TRUE").Ini("DebugMode", "TRUE").Start();
+                Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 2), app.Output);
+                StringAssert.Contains(IndexD + "\r\n<CodeCheckList>\r\n<CheckLaLo>139.7289,139.7831,35.705,35.67</CheckLaLo>\r\n</CodeCheckList>", app.Log);
+                StringAssert.Contains("住所コード:13101", File.ReadAllText(Path.Combine(app.Dir, "Debug.txt")));
+                app.Click("閉じる");
+                Assert.That(app.WaitFor(() => File.Exists(Path.Combine(app.Dir, "D", "MapImage", "example_addrcode.jpg"))), app.Output);
             }
         }
     }

@@ -23,6 +23,7 @@ namespace MapPosView.Tests
         [TearDown]
         public void DropForm()
         {
+            ClsAddrChkFnc.gAddressRangeCheck = false;
             form.Dispose();
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
@@ -37,15 +38,7 @@ namespace MapPosView.Tests
         /// <summary>Builds the points of a copy of a kept deliverable, its index changed by the edit.</summary>
         string Points(string deliverable, string minist, System.Func<string, string> edit = null)
         {
-            string source = Path.Combine(TestContext.CurrentContext.TestDirectory, "Deliverables", deliverable);
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                string copy = dir + file.Substring(source.Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                string text = File.ReadAllText(file);
-                File.WriteAllText(copy, edit != null && file.Contains("INDEX_") ? edit(text) : text);
-            }
-            form.vSeikaRootPath = dir;
+            form.vSeikaRootPath = AppRun.CopyDeliverable(deliverable, dir, edit);
             form.vMinist = minist;
             return (string)Call("CreateSendMapString");
         }
@@ -115,6 +108,39 @@ namespace MapPosView.Tests
                 Assert.That(Call("MinistDiffCheck", dir), Is.EqualTo(1));
                 Assert.That(form.vMinist, Is.EqualTo(rule.Item3), rule.Item1 + " from " + rule.Item2);
             }
+        }
+
+        [Test]
+        public void DefinitionLinesGiveTheRangesOfTheIndexCodes()
+        {
+            Directory.CreateDirectory(dir);
+            ClsAddrChkFnc.gCheckDefFile = Path.Combine(dir, "ADR_CHK.csv");
+            File.WriteAllText(ClsAddrChkFnc.gCheckDefFile, "13101,千代田区,1394344,1394659,354218,354012\r\n99999,全域,1394344,1394659,354218,354012\r\n"
+                + "13102,中央区,1394536,1394800,354200,353748,1,2,3,4\r\n", System.Text.Encoding.GetEncoding("Shift_JIS"));
+            var index = new System.Xml.XmlDocument();
+            index.LoadXml("<i><住所コード>13101</住所コード><住所コード>99999</住所コード><住所コード></住所コード><住所コード>13102</住所コード><住所コード>13999</住所コード></i>");
+            ClsAddrChkFnc.gAddressRangeCheck = true;
+            Assert.That(ClsAddrChkFnc.GetAddressCheckXml(index), Is.EqualTo("<CodeCheckList>\r\n<CheckLaLo>139.7289,139.7831,35.705,35.67</CheckLaLo>\r\n"
+                + "<CheckLaLo>139.76,139.8,35.7,35.63</CheckLaLo>\r\n</CodeCheckList>\r\n"));
+            var lines = ClsAddrChkFnc.GetDefAddressCodeData(ClsAddrChkFnc.gCheckDefFile, new System.Collections.Generic.List<string> { "13101", "13102" });
+            Assert.That(lines[0].AddressName + lines[0].PosMaxY + lines[1].AddressName + lines[1].PosMaxY, Is.EqualTo("千代田区中央区4"));
+        }
+
+        [Test]
+        public void NoRangesNorLegendWhenTheCheckIsOffOrEveryCodeIsSkipped()
+        {
+            var index = new System.Xml.XmlDocument();
+            index.LoadXml("<i><住所コード>13101</住所コード></i>");
+            int height = form.Height;
+            Call("AddrCodeExsampleInsert");
+            Assert.That(form.Height, Is.EqualTo(height));
+            Assert.That(ClsAddrChkFnc.GetAddressCheckXml(index), Is.Empty);
+            ClsAddrChkFnc.gAddressRangeCheck = true;
+            index.LoadXml("<i><住所コード>99999</住所コード><住所コード></住所コード></i>");
+            Assert.That(ClsAddrChkFnc.GetAddressCheckXml(index), Is.Empty);
+            Call("AddrCodeExsampleInsert");
+            var legend = (PictureBox)typeof(frmMain).GetField("picExample_addr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            Assert.That(form.Height, Is.EqualTo(height + legend.Height + 5));
         }
     }
 }
