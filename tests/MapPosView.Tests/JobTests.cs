@@ -23,6 +23,12 @@ namespace MapPosView.Tests
             return app.Ini("StartupStatus", "ETCINDEX").Ini("SeikaPath", app.Deliverable(deliverable)).Ini("Minist", minist);
         }
 
+        /// <summary>Waits until the points have been sent to the map page this many times.</summary>
+        static void PointsSent(AppRun app, int times)
+        {
+            Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == times), app.Output);
+        }
+
         [Test]
         public void StandaloneStartLoadsBothPagesAndLogsNoPoints()
         {
@@ -45,7 +51,7 @@ namespace MapPosView.Tests
                 foreach (string old in new[] { "LaLoMapImage.jpg", "example1.jpg", "MapViewPosLog.txt" })
                     File.WriteAllText(Path.Combine(images, old), "old");
                 app.Start();
-                Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 2), app.Output);
+                PointsSent(app, 2);
                 StringAssert.Contains(IndexD, app.Output);
                 StringAssert.Contains("<FlagEizen>false</FlagEizen>\r\n" + IndexD, app.Log);
                 Assert.That(Directory.GetFiles(images), Is.Empty);
@@ -121,9 +127,9 @@ namespace MapPosView.Tests
             using (var app = new AppRun())
             {
                 Inspection(app, "D").Start();
-                Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 2), app.Output);
+                PointsSent(app, 2);
                 app.Click("再表示");
-                Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 3, 20), app.Output);
+                PointsSent(app, 3);
             }
         }
 
@@ -178,7 +184,7 @@ namespace MapPosView.Tests
                     {
                         Assert.That(app.WaitFor(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 20));
                         Inspection(app, "D").Ini("StartMode", "SERVER").Ini("GvMapUrl", "http://127.0.0.1:" + port + "/csgv/csgvmap.html").Start();
-                        Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 2), app.Output);
+                        PointsSent(app, 2);
                         Assert.That(app.Count("complete"), Is.EqualTo(2), app.Output);
                         lock (info) StringAssert.Contains("\"GET /csgv/csgvmap.html HTTP/1.1\" 200", requests);
                     }
@@ -262,7 +268,7 @@ namespace MapPosView.Tests
             using (var app = new AppRun())
             {
                 Inspection(app, "D").Start();
-                Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 2), app.Output);
+                PointsSent(app, 2);
                 app.Click("閉じる");
                 string images = Path.Combine(app.Dir, "D", "MapImage");
                 Assert.That(app.WaitFor(() => File.Exists(Path.Combine(images, "MapViewPosLog.txt")) && File.ReadAllText(Path.Combine(images, "MapViewPosLog.txt")).Contains("</LaLoInfo>")), app.Output);
@@ -285,7 +291,7 @@ namespace MapPosView.Tests
                     Directory.CreateDirectory(Path.GetDirectoryName(log));
                     File.WriteAllText(log, "old");
                     app.Start();
-                    Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 2), app.Output);
+                    PointsSent(app, 2);
                     Assert.That(app.Window("保存") != null && app.Window("キャンセル") != null, app.Output);
                     Assert.That(File.ReadAllText(log), Is.EqualTo("old"));
                     app.Click(button);
@@ -304,7 +310,7 @@ namespace MapPosView.Tests
             using (var app = new AppRun())
             {
                 Inspection(app, "D").Ini("AddressRangeCheck", "TRUE").Ini("DebugMode", "TRUE").Start();
-                Assert.That(app.WaitFor(() => app.Count("drawGeomObj('<LaLoInfo>") == 2), app.Output);
+                PointsSent(app, 2);
                 StringAssert.Contains(IndexD + "\r\n<CodeCheckList>\r\n<CheckLaLo>139.7289,139.7831,35.705,35.67</CheckLaLo>\r\n</CodeCheckList>", app.Log);
                 StringAssert.Contains("住所コード:13101", File.ReadAllText(Path.Combine(app.Dir, "Debug.txt")));
                 app.Click("閉じる");
