@@ -121,14 +121,15 @@ namespace MapPosView
                 // Field 0 is the code, 1 the name, 2 to 5 west, east, north, south; fields 6 to 9
                 // are optional extra bounds.
                 string[] strBuf2 = strAry[i].Split(new string[] { "," }, StringSplitOptions.None);
+                if (strBuf2.Count() < 6) continue;
 
                 for (int j = 0; j < AcodeList.Count; j++)
                 {
                     if (strBuf2[0] == AcodeList[j])
                     {
-                        // A line with 7 to 9 fields takes the else branch and throws on the
-                        // missing index; a line with fewer than 6 fields throws here too.
-                        if (strBuf2.Count() <= 6)
+                        // A line with 6 to 9 fields, such as one with a trailing comma, has no
+                        // extra bounds; a line with fewer than 6 fields was passed over above.
+                        if (strBuf2.Count() < 10)
                         {
                             AddressCodeDataList.Add(new AddressCodeData(strBuf2[0], strBuf2[1], strBuf2[2], strBuf2[3], strBuf2[4], strBuf2[5], null, null, null, null));
                         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
@@ -98,10 +99,14 @@ namespace MapPosView
             else
             {
                 //6桁未満の場合は7桁相当でとりあえず計算する
+                ido = ido.PadLeft(7, '0');
                 splitdeg[0] = mima + ido.Substring(0, 3);
                 splitdeg[1] = ido.Substring(3, 2);
                 splitdeg[2] = ido.Substring(5);
             }
+            // The minutes and seconds take the sign of the degrees.
+            splitdeg[1] = mima + splitdeg[1];
+            splitdeg[2] = mima + splitdeg[2];
 
             return splitdeg;
 
@@ -144,9 +149,9 @@ namespace MapPosView
         public static string RadToDegStr(string Raddata)
         {
             var result = SplitHMS(Raddata);
-            // float.Parse and ToString use the current culture, so the decimal separator in the
-            // output follows the machine locale.
-            string str = RadToDeg(float.Parse(result[0]), float.Parse(result[1]), float.Parse(result[2])).ToString();
+            // The degrees are written with a point whatever the machine locale, as they go into
+            // comma separated values.
+            string str = RadToDeg(float.Parse(result[0]), float.Parse(result[1]), float.Parse(result[2])).ToString(CultureInfo.InvariantCulture);
 
             return str;
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -249,6 +250,7 @@ namespace MapPosView
         {
             string result = "";
 
+            condition.Reset();
             webView21.CoreWebView2.Navigate(url);
             // The wait runs on a pool thread because NavigationCompleted is raised on the UI
             // thread. Blocking the UI thread here would keep the signal from ever arriving. After
@@ -846,9 +848,9 @@ namespace MapPosView
 
 
                     // The order is west, east, north, south, which the map page receives as given.
-                    // The float ToString follows the current culture.
-                    string indexPointXml = "<IndexLaLo>" + west10.ToString() + "," + east10.ToString() + "," +
-                                                            north10.ToString() + "," + south10.ToString() + "</IndexLaLo>\r\n";
+                    // The floats are written with a point whatever the machine locale.
+                    string indexPointXml = "<IndexLaLo>" + west10.ToString(CultureInfo.InvariantCulture) + "," + east10.ToString(CultureInfo.InvariantCulture) + "," +
+                                                            north10.ToString(CultureInfo.InvariantCulture) + "," + south10.ToString(CultureInfo.InvariantCulture) + "</IndexLaLo>\r\n";
 
                     string indexPointXmlOrg = "<IndexLaLo>" + west + "," + east + "," +
                                                                 north + "," + south + "</IndexLaLo>\r\n";
@@ -906,8 +908,8 @@ namespace MapPosView
                             // latitude. Facility records emit latitude first.
                             boringPointXml += "<BoRecord>"
                                 + strBoreNo
-                                + "," + boreEast10.ToString()
-                                + "," + boreNorth10.ToString()
+                                + "," + boreEast10.ToString(CultureInfo.InvariantCulture)
+                                + "," + boreNorth10.ToString(CultureInfo.InvariantCulture)
                                 + "</BoRecord>\r\n";
                         }
                         boringPointXml += "</BoringLaLo>\r\n";
@@ -981,7 +983,7 @@ namespace MapPosView
                                 // and both parse as numbers.
                                 if (buildLng != null && buildLat != null)
                                 {
-                                    string _build_name = buildName.InnerText;
+                                    string _build_name = buildName?.InnerText;
                                     string _build_lat = buildLat.InnerText;
                                     string _build_lng = buildLng.InnerText;
 
@@ -1040,8 +1042,8 @@ namespace MapPosView
 
                             boringPointXml += "<BoRecord>"
                                 + strBoreNo
-                                + "," + boreEast10.ToString()
-                                + "," + boreNorth10.ToString()
+                                + "," + boreEast10.ToString(CultureInfo.InvariantCulture)
+                                + "," + boreNorth10.ToString(CultureInfo.InvariantCulture)
                                 + "</BoRecord>\r\n";
                         }
                         boringPointXml += "</BoringLaLo>\r\n";
@@ -1136,7 +1138,7 @@ namespace MapPosView
                     hms = ClsGlobal.SplitHMS(facilng.InnerText);
                     float lng10 = (ClsGlobal.RadToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2])));
 
-                    facipointlist.Add("<FacilityLaLo>" + lat10.ToString() + "," + lng10.ToString() + "</FacilityLaLo>");
+                    facipointlist.Add("<FacilityLaLo>" + lat10.ToString(CultureInfo.InvariantCulture) + "," + lng10.ToString(CultureInfo.InvariantCulture) + "</FacilityLaLo>");
                 }
 
                 foreach (XmlNode xyPoint in faciYXPointList)
@@ -1689,13 +1691,10 @@ namespace MapPosView
             else
                 Console.WriteLine(e.WebErrorStatus);
 
-            condition.Signal();
-            // This brief pause lets the waiting pool thread see the count at zero before Reset
-            // raises it again.
-            Thread.Sleep(1);
-            // Reset must follow Signal so the count is back to 1 for the next navigation. A second
-            // Signal on a count of zero throws.
-            condition.Reset();
+            // MapLoadAsync resets the count to 1 before each navigation, so the waiter sees it at
+            // zero. A second Signal on a count of zero throws.
+            if (!condition.IsSet)
+                condition.Signal();
         }
 
         private void btnDebug_Click(object sender, EventArgs e)

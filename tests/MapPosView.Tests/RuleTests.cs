@@ -52,6 +52,8 @@ namespace MapPosView.Tests
             // Eight digits and more are read from their right seven.
             Assert.That(ClsGlobal.SplitHMS("21394530"), Is.EqualTo(new[] { "139", "45", "30" }));
             Assert.That(ClsGlobal.RadToDeg(139, 45, 30), Is.EqualTo(139.758333f).Within(0.00001f));
+            // West of Greenwich the minutes and seconds take the minus sign too.
+            Assert.That(ClsGlobal.RadToDegStr("-1394530"), Is.EqualTo("-139.7583"));
         }
 
         [Test]
@@ -93,6 +95,7 @@ namespace MapPosView.Tests
             Assert.That(Points("E", "E"), Is.EqualTo("<LaLoInfo>\r\n<FlagEizen>true</FlagEizen>\r\n"
                 + "<FacilityRecord>\r\n<FacilityName>庁舎</FacilityName>\r\n<FacilityLaLo>35.6895,139.6917</FacilityLaLo>\r\n</FacilityRecord>\r\n"
                 + "<BuildingRecord>\r\n<BuildingName>本館</BuildingName>\r\n<BuildingLaLo>35.6896,139.6918</BuildingLaLo>\r\n</BuildingRecord>\r\n</LaLoInfo>"));
+            Assert.That(Points("E", "E", x => x.Replace("<建築物名称>本館</建築物名称>", "")), Does.Contain("<BuildingName></BuildingName>\r\n<BuildingLaLo>35.6896,139.6918</BuildingLaLo>"));
             Assert.That(Points("E", "E", x => x.Replace("35.6895", "")), Is.Empty);
         }
 
@@ -116,12 +119,13 @@ namespace MapPosView.Tests
             Directory.CreateDirectory(dir);
             ClsAddrChkFnc.gCheckDefFile = Path.Combine(dir, "ADR_CHK.csv");
             File.WriteAllText(ClsAddrChkFnc.gCheckDefFile, "13101,千代田区,1394344,1394659,354218,354012\r\n99999,全域,1394344,1394659,354218,354012\r\n"
-                + "13102,中央区,1394536,1394800,354200,353748,1,2,3,4\r\n", System.Text.Encoding.GetEncoding("Shift_JIS"));
+                + "13102,中央区,1394536,1394800,354200,353748,1,2,3,4\r\n13103,港区\r\n13104,新宿区,1394100,1394300,354200,354000,\r\n", System.Text.Encoding.GetEncoding("Shift_JIS"));
             var index = new System.Xml.XmlDocument();
-            index.LoadXml("<i><住所コード>13101</住所コード><住所コード>99999</住所コード><住所コード></住所コード><住所コード>13102</住所コード><住所コード>13999</住所コード></i>");
+            index.LoadXml("<i><住所コード>13101</住所コード><住所コード>99999</住所コード><住所コード></住所コード><住所コード>13102</住所コード><住所コード>13999</住所コード><住所コード>13103</住所コード><住所コード>13104</住所コード></i>");
             ClsAddrChkFnc.gAddressRangeCheck = true;
+            // A line too short to hold its bounds is passed over; a trailing comma adds no bounds.
             Assert.That(ClsAddrChkFnc.GetAddressCheckXml(index), Is.EqualTo("<CodeCheckList>\r\n<CheckLaLo>139.7289,139.7831,35.705,35.67</CheckLaLo>\r\n"
-                + "<CheckLaLo>139.76,139.8,35.7,35.63</CheckLaLo>\r\n</CodeCheckList>\r\n"));
+                + "<CheckLaLo>139.76,139.8,35.7,35.63</CheckLaLo>\r\n<CheckLaLo>139.6833,139.7167,35.7,35.66667</CheckLaLo>\r\n</CodeCheckList>\r\n"));
             var lines = ClsAddrChkFnc.GetDefAddressCodeData(ClsAddrChkFnc.gCheckDefFile, new System.Collections.Generic.List<string> { "13101", "13102" });
             Assert.That(lines[0].AddressName + lines[0].PosMaxY + lines[1].AddressName + lines[1].PosMaxY, Is.EqualTo("千代田区中央区4"));
         }
