@@ -78,10 +78,10 @@ namespace MapPosView
                 result = result + "<CheckLaLo>";
                 // A boundary field that is empty throws here, because SplitHMS reads its first
                 // character.
-                result = result + ClsGlobal.RadToDegStr(AddressCodeData[i].PosWestLon) + ",";
-                result = result + ClsGlobal.RadToDegStr(AddressCodeData[i].PosEastLon) + ",";
-                result = result + ClsGlobal.RadToDegStr(AddressCodeData[i].PosNorthLat) + ",";
-                result = result + ClsGlobal.RadToDegStr(AddressCodeData[i].PosSouthLat);
+                result = result + ClsGlobal.DmsToDegStr(AddressCodeData[i].PosWestLon) + ",";
+                result = result + ClsGlobal.DmsToDegStr(AddressCodeData[i].PosEastLon) + ",";
+                result = result + ClsGlobal.DmsToDegStr(AddressCodeData[i].PosNorthLat) + ",";
+                result = result + ClsGlobal.DmsToDegStr(AddressCodeData[i].PosSouthLat);
                 result = result + "</CheckLaLo>" + "\r\n";
             }
 

@@ -120,7 +120,7 @@ namespace MapPosView
         /// <param name="vmm">分</param>
         /// <param name="vss">秒</param>
         /// <returns></returns>
-        public static float RadToDeg(float vhh, float vmm, float vss)
+        public static float DmsToDeg(float vhh, float vmm, float vss)
         {
             float fLoen = 0;
 
@@ -144,14 +144,14 @@ namespace MapPosView
         /// <summary>
         /// 度分秒を度に変換する 引数文字列、戻り文字列　符号付き度分秒にのみ対応
         /// </summary>
-        /// <param name="Raddata"></param>
+        /// <param name="Dmsdata"></param>
         /// <returns></returns>
-        public static string RadToDegStr(string Raddata)
+        public static string DmsToDegStr(string Dmsdata)
         {
-            var result = SplitHMS(Raddata);
+            var result = SplitHMS(Dmsdata);
             // The degrees are written with a point whatever the machine locale, as they go into
             // comma separated values.
-            string str = RadToDeg(float.Parse(result[0]), float.Parse(result[1]), float.Parse(result[2])).ToString(CultureInfo.InvariantCulture);
+            string str = DmsToDeg(float.Parse(result[0]), float.Parse(result[1]), float.Parse(result[2])).ToString(CultureInfo.InvariantCulture);
 
             return str;
         }

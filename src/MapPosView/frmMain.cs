@@ -835,16 +835,16 @@ namespace MapPosView
                     string[] hms;
 
                     hms = ClsGlobal.SplitHMS(west);
-                    float west10 = (ClsGlobal.RadToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2])));
+                    float west10 = ClsGlobal.DmsToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2]));
 
                     hms = ClsGlobal.SplitHMS(east);
-                    float east10 = (ClsGlobal.RadToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2])));
+                    float east10 = ClsGlobal.DmsToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2]));
 
                     hms = ClsGlobal.SplitHMS(north);
-                    float north10 = (ClsGlobal.RadToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2])));
+                    float north10 = ClsGlobal.DmsToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2]));
 
                     hms = ClsGlobal.SplitHMS(south);
-                    float south10 = (ClsGlobal.RadToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2])));
+                    float south10 = ClsGlobal.DmsToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2]));
 
 
                     // The order is west, east, north, south, which the map page receives as given.
@@ -901,8 +901,8 @@ namespace MapPosView
                             {
                                 continue;
                             }
-                            float boreEast10 = (ClsGlobal.RadToDeg(float.Parse(_east_deg), float.Parse(_east_min), float.Parse(_east_sec)));
-                            float boreNorth10 = (ClsGlobal.RadToDeg(float.Parse(_north_deg), float.Parse(_north_min), float.Parse(_north_sec)));
+                            float boreEast10 = ClsGlobal.DmsToDeg(float.Parse(_east_deg), float.Parse(_east_min), float.Parse(_east_sec));
+                            float boreNorth10 = ClsGlobal.DmsToDeg(float.Parse(_north_deg), float.Parse(_north_min), float.Parse(_north_sec));
 
                             // Record order is number, east, north, so longitude comes before
                             // latitude. Facility records emit latitude first.
@@ -1037,8 +1037,8 @@ namespace MapPosView
                                 continue;
                             }
 
-                            float boreEast10 = (ClsGlobal.RadToDeg(float.Parse(_east_deg), float.Parse(_east_min), float.Parse(_east_sec)));
-                            float boreNorth10 = (ClsGlobal.RadToDeg(float.Parse(_north_deg), float.Parse(_north_min), float.Parse(_north_sec)));
+                            float boreEast10 = ClsGlobal.DmsToDeg(float.Parse(_east_deg), float.Parse(_east_min), float.Parse(_east_sec));
+                            float boreNorth10 = ClsGlobal.DmsToDeg(float.Parse(_north_deg), float.Parse(_north_min), float.Parse(_north_sec));
 
                             boringPointXml += "<BoRecord>"
                                 + strBoreNo
@@ -1133,10 +1133,10 @@ namespace MapPosView
 
                     string[] hms;
                     hms = ClsGlobal.SplitHMS(facilat.InnerText);
-                    float lat10 = (ClsGlobal.RadToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2])));
+                    float lat10 = ClsGlobal.DmsToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2]));
 
                     hms = ClsGlobal.SplitHMS(facilng.InnerText);
-                    float lng10 = (ClsGlobal.RadToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2])));
+                    float lng10 = ClsGlobal.DmsToDeg(float.Parse(hms[0]), float.Parse(hms[1]), float.Parse(hms[2]));
 
                     facipointlist.Add("<FacilityLaLo>" + lat10.ToString(CultureInfo.InvariantCulture) + "," + lng10.ToString(CultureInfo.InvariantCulture) + "</FacilityLaLo>");
                 }

@@ -51,9 +51,9 @@ namespace MapPosView.Tests
             Assert.That(ClsGlobal.SplitHMS("0354530"), Is.EqualTo(new[] { "35", "45", "30" }));
             // Eight digits and more are read from their right seven.
             Assert.That(ClsGlobal.SplitHMS("21394530"), Is.EqualTo(new[] { "139", "45", "30" }));
-            Assert.That(ClsGlobal.RadToDeg(139, 45, 30), Is.EqualTo(139.758333f).Within(0.00001f));
+            Assert.That(ClsGlobal.DmsToDeg(139, 45, 30), Is.EqualTo(139.758333f).Within(0.00001f));
             // West of Greenwich the minutes and seconds take the minus sign too.
-            Assert.That(ClsGlobal.RadToDegStr("-1394530"), Is.EqualTo("-139.7583"));
+            Assert.That(ClsGlobal.DmsToDegStr("-1394530"), Is.EqualTo("-139.7583"));
         }
 
         [Test]
