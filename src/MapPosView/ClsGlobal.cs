@@ -57,13 +57,13 @@ namespace MapPosView
         public static string[] SplitHMS(string strlalo)
         {
             string[] splitdeg = new string[3];
-            string mima = "";
+            string sign = "";
             string ido = strlalo;
 
             //マイナス表記場合
             if (strlalo.Substring(0, 1) == "-")
             {
-                mima = "-";
+                sign = "-";
                 ido = ido.Substring(1);
             }
 
@@ -77,14 +77,14 @@ namespace MapPosView
             if (ido.Length == 6)
             {
                 //6桁の場合（HHMMSS）
-                splitdeg[0] = mima + ido.Substring(0, 2);
+                splitdeg[0] = sign + ido.Substring(0, 2);
                 splitdeg[1] = ido.Substring(2, 2);
                 splitdeg[2] = ido.Substring(4);
             }
             else if (ido.Length == 7)
             {
                 //7桁の場合（HHHMMSS）
-                splitdeg[0] = mima + ido.Substring(0, 3);
+                splitdeg[0] = sign + ido.Substring(0, 3);
                 splitdeg[1] = ido.Substring(3, 2);
                 splitdeg[2] = ido.Substring(5);
             }
@@ -92,7 +92,7 @@ namespace MapPosView
             {
                 //8桁以上の場合は規定されていない形式なので、右から7文字（HHHMMSS）で計算する
                 ido = Right(ido, 7);
-                splitdeg[0] = mima + ido.Substring(0, 3);
+                splitdeg[0] = sign + ido.Substring(0, 3);
                 splitdeg[1] = ido.Substring(3, 2);
                 splitdeg[2] = ido.Substring(5);
             }
@@ -100,13 +100,13 @@ namespace MapPosView
             {
                 //6桁未満の場合は7桁相当でとりあえず計算する
                 ido = ido.PadLeft(7, '0');
-                splitdeg[0] = mima + ido.Substring(0, 3);
+                splitdeg[0] = sign + ido.Substring(0, 3);
                 splitdeg[1] = ido.Substring(3, 2);
                 splitdeg[2] = ido.Substring(5);
             }
             // The minutes and seconds take the sign of the degrees.
-            splitdeg[1] = mima + splitdeg[1];
-            splitdeg[2] = mima + splitdeg[2];
+            splitdeg[1] = sign + splitdeg[1];
+            splitdeg[2] = sign + splitdeg[2];
 
             return splitdeg;
 
@@ -122,23 +122,20 @@ namespace MapPosView
         /// <returns></returns>
         public static float DmsToDeg(float vhh, float vmm, float vss)
         {
-            float fLoen = 0;
+            float fDeg = 0;
 
             //度
-            fLoen = vhh;
+            fDeg = vhh;
 
             //分
-            fLoen = fLoen + (vmm / 60);
+            fDeg = fDeg + (vmm / 60);
 
             //秒
-            fLoen = fLoen + (vss / 3600);
+            fDeg = fDeg + (vss / 3600);
 
-            double ddata = (double)fLoen;
             // Rounded to 6 decimals, about 0.1 m, e.g. 139, 45, 30 gives 139.758333; float holds
             // only about 7 significant digits.
-            var fret = (float)Math.Round(ddata, 6, MidpointRounding.AwayFromZero);
-
-            return fret;
+            return (float)Math.Round(fDeg, 6, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
@@ -151,9 +148,7 @@ namespace MapPosView
             var result = SplitHMS(Dmsdata);
             // The degrees are written with a point whatever the machine locale, as they go into
             // comma separated values.
-            string str = DmsToDeg(float.Parse(result[0]), float.Parse(result[1]), float.Parse(result[2])).ToString(CultureInfo.InvariantCulture);
-
-            return str;
+            return DmsToDeg(float.Parse(result[0]), float.Parse(result[1]), float.Parse(result[2])).ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
