@@ -37,11 +37,10 @@ namespace MapPosView
             if (GunKuCodeList == null) return strXml;
             if (GunKuCodeList.Count == 0) return strXml;
 
-            int cnt = 0;
             List<string> clist = new List<string>();
-            foreach (XmlNode strAcode in GunKuCodeList)
+            foreach (XmlNode AcodeNode in GunKuCodeList)
             {
-                var Acode = strAcode.InnerText;
+                var Acode = AcodeNode.InnerText;
 
                 // Empty codes and the code 99999 are skipped and never looked up in the definition
                 // file.
@@ -50,27 +49,26 @@ namespace MapPosView
                 if (Acode == "99999")
                     continue;
 
-                cnt++;
                 clist.Add(Acode);
             }
 
             // When every code was skipped, the result is an empty string rather than an empty
             // CodeCheckList element.
-            if (cnt <= 0) return strXml;
+            if (clist.Count <= 0) return strXml;
 
             // The list comes back in definition file order, not address document order, and a code
             // appearing on two lines of the file yields two entries.
-            List<AddressCodeData> AddressCodeData = GetDefAddressCodeData(gCheckDefFile, clist);
+            List<AddressCodeData> AddressCodeDataList = GetDefAddressCodeData(gCheckDefFile, clist);
 
             string result = "";
-            for (int i = 0; i < AddressCodeData.Count; i++)
+            for (int i = 0; i < AddressCodeDataList.Count; i++)
             {
                 ClsGlobal.DebugAddLog("-----");
-                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 住所コード:" + AddressCodeData[i].AddressCode + "  住所名:" + AddressCodeData[i].AddressName);
-                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 西側境界座標経度:" + AddressCodeData[i].PosWestLon);
-                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 東側境界座標経度:" + AddressCodeData[i].PosEastLon);
-                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 北側境界座標緯度:" + AddressCodeData[i].PosNorthLat);
-                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 南側境界座標緯度:" + AddressCodeData[i].PosSouthLat);
+                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 住所コード:" + AddressCodeDataList[i].AddressCode + "  住所名:" + AddressCodeDataList[i].AddressName);
+                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 西側境界座標経度:" + AddressCodeDataList[i].PosWestLon);
+                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 東側境界座標経度:" + AddressCodeDataList[i].PosEastLon);
+                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 北側境界座標緯度:" + AddressCodeDataList[i].PosNorthLat);
+                ClsGlobal.DebugAddLog("[" + (i + 1).ToString() + "] 南側境界座標緯度:" + AddressCodeDataList[i].PosSouthLat);
                 ClsGlobal.DebugAddLog("-----");
 
                 // Each CheckLaLo holds west, east, north, south in that order, as comma separated
@@ -78,10 +76,10 @@ namespace MapPosView
                 result = result + "<CheckLaLo>";
                 // A boundary field that is empty throws here, because SplitHMS reads its first
                 // character.
-                result = result + ClsGlobal.DmsToDegStr(AddressCodeData[i].PosWestLon) + ",";
-                result = result + ClsGlobal.DmsToDegStr(AddressCodeData[i].PosEastLon) + ",";
-                result = result + ClsGlobal.DmsToDegStr(AddressCodeData[i].PosNorthLat) + ",";
-                result = result + ClsGlobal.DmsToDegStr(AddressCodeData[i].PosSouthLat);
+                result = result + ClsGlobal.DmsToDegStr(AddressCodeDataList[i].PosWestLon) + ",";
+                result = result + ClsGlobal.DmsToDegStr(AddressCodeDataList[i].PosEastLon) + ",";
+                result = result + ClsGlobal.DmsToDegStr(AddressCodeDataList[i].PosNorthLat) + ",";
+                result = result + ClsGlobal.DmsToDegStr(AddressCodeDataList[i].PosSouthLat);
                 result = result + "</CheckLaLo>" + "\r\n";
             }
 
