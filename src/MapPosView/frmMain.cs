@@ -410,9 +410,7 @@ namespace MapPosView
         }
         private void CaptureBrowImg()
         {
-            Size size;
-            size = new Size();
-            size = webView21.Size;
+            Size size = webView21.Size;
             pictureBox1.Size = size;
             pictureBox1.Image = new Bitmap(size.Width, size.Height);
 
@@ -1091,7 +1089,6 @@ namespace MapPosView
 
             List<string> facilitydatalist = new List<string>();
             //施設がマルチ回答の物
-            facilitydatalist.Clear();
 
             foreach (XmlNode elemNode in elemList)
             {
@@ -1109,7 +1106,6 @@ namespace MapPosView
                 //以下施設ごと
 
                 List<string> facipointlist = new List<string>();
-                facipointlist.Clear();
 
                 foreach (XmlNode faciPoint in faciLaLoPointList)
                 {
@@ -1165,11 +1161,6 @@ namespace MapPosView
                     continue;
                 }
 
-                if (facipointlist.Count == 0)
-                {
-                    continue;
-                }
-                
                 string _fname = "";
                 // A missing name element gives an empty name instead of skipping the facility.
                 if (faciname != null)
@@ -1460,13 +1451,9 @@ namespace MapPosView
                 return "";
             else
             {
-                string retstr = orgstr;
-
                 // For example, "%AppPath%\def.xml" becomes the startup folder followed by
                 // \def.xml. An empty value stays empty.
-                retstr = retstr.Replace(@"%AppPath%", Application.StartupPath);
-
-                return retstr;
+                return orgstr.Replace(@"%AppPath%", Application.StartupPath);
             }
         }
 
